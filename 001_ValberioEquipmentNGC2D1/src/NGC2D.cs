@@ -28,9 +28,9 @@ namespace Valberio.Equipment.NGC2D_1
         {
             Command = new CommandClass(Send, Receive);
             _SerialPort = sp;
-            // Code page 1252 maps each byte to one char, so status bytes above 0x7F survive as
-            // chars for the bit masking in GetStatusReport.
-            _SerialPort.Encoding = Encoding.GetEncoding(1252);
+            // Latin-1 (code page 28591) maps each byte to the char of the same value, so status
+            // bytes above 0x7F survive as chars for the bit masking in GetStatusReport.
+            _SerialPort.Encoding = Encoding.GetEncoding(28591);
             // Replies are read line by line with ReadLine, which splits on CRLF; the same string
             // is appended by WriteLine in Write.
             _SerialPort.NewLine = "\r\n";
