@@ -9,9 +9,21 @@ namespace WPF_Test
     /// </summary>
     public partial class IgControl : UserControl
     {
-        public string TargetIg { get; set; }
-        public string OtherIg { get; set; }
-        public bool CanControl { get; set; }
+        public string TargetIg
+        {
+            get { return (string)GetValue(TargetIgProperty); }
+            set { SetValue(TargetIgProperty, value); }
+        }
+        public string OtherIg
+        {
+            get { return (string)GetValue(OtherIgProperty); }
+            set { SetValue(OtherIgProperty, value); }
+        }
+        public bool CanControl
+        {
+            get { return (bool)GetValue(CanControlProperty); }
+            set { SetValue(CanControlProperty, value); }
+        }
         /// <summary>
         /// Backed by a dependency property so a parent view can bind a command from its view model.
         /// </summary>

@@ -257,7 +257,7 @@ namespace WPF_Test
                         StatusReport = ngc.GetStatusReport();
                         // With the IG2 flag set the initial selection is gauge index 1, otherwise
                         // 0.
-                        InitialIgSelection = StatusReport.Status.HasFlag(States.IG2) ? 1 : 0;
+                        InitialIgSelection = StatusReport.Status.HasFlag(States.Ig2Selected) ? 1 : 0;
                     }
                     catch
                     {

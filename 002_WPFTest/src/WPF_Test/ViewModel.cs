@@ -64,7 +64,7 @@ namespace WPF_Test
 							IsConnected = true;
 							// This setter also calls GaugeController.Remote, so reading a
 							// different remote flag from the device sends that value back to it.
-							Remote = GaugeController.StatusReport.Status.HasFlag(States.IndyRemote);
+							Remote = GaugeController.StatusReport.Status.HasFlag(States.RemoteMode);
 							// Runs through the application dispatcher so the requery happens on
 							// the UI thread, whichever thread raised the model event.
 							Application.Current.Dispatcher.Invoke(delegate
@@ -126,13 +126,13 @@ namespace WPF_Test
 		/// <summary>
 		/// Sends the relay override to the controller only when the checkbox value changes.
 		/// </summary>
-		public bool RelayAOverride { get => _RelayAOverride; set => SetProperty(ref _RelayAOverride, value, () => GaugeController.SetRelay(Relays.RelayA, value)); }
+		public bool RelayAOverride { get => _RelayAOverride; set => SetProperty(ref _RelayAOverride, value, () => GaugeController.SetRelay(Relays.A, value)); }
 		bool _RelayBOverride;
-		public bool RelayBOverride { get => _RelayBOverride; set => SetProperty(ref _RelayBOverride, value, () => GaugeController.SetRelay(Relays.RelayB, value)); }
+		public bool RelayBOverride { get => _RelayBOverride; set => SetProperty(ref _RelayBOverride, value, () => GaugeController.SetRelay(Relays.B, value)); }
 		bool _RelayCOverride;
-		public bool RelayCOverride { get => _RelayCOverride; set => SetProperty(ref _RelayCOverride, value, () => GaugeController.SetRelay(Relays.RelayC, value)); }
+		public bool RelayCOverride { get => _RelayCOverride; set => SetProperty(ref _RelayCOverride, value, () => GaugeController.SetRelay(Relays.C, value)); }
 		bool _RelayDOverride;
-		public bool RelayDOverride { get => _RelayDOverride; set => SetProperty(ref _RelayDOverride, value, () => GaugeController.SetRelay(Relays.RelayD, value)); }
+		public bool RelayDOverride { get => _RelayDOverride; set => SetProperty(ref _RelayDOverride, value, () => GaugeController.SetRelay(Relays.D, value)); }
 		bool _RelayA;
 		public bool RelayA { get => _RelayA; set => SetProperty(ref _RelayA, value); }
 		bool _RelayB;
@@ -240,39 +240,39 @@ namespace WPF_Test
 			{
 				Action<string>? action = gauge.Gauge switch
 				{
-					Gauge.IG1 => new(s => { IonGaugePressure = s; }),
-					Gauge.IG2 => new(s => { IonGaugePressure = s; }),
-					Gauge.PIRANI1 => new(s => { PiraniOnePressure = s; }),
-					Gauge.PIRANI2 => new(s => { PiraniTwoPressure = s; }),
-					Gauge.ACTIVE => new(s => { ActiveGaugePressure = s; }),
+					Gauge.Ig1 => new(s => { IonGaugePressure = s; }),
+					Gauge.Ig2 => new(s => { IonGaugePressure = s; }),
+					Gauge.Pirani1 => new(s => { PiraniOnePressure = s; }),
+					Gauge.Pirani2 => new(s => { PiraniTwoPressure = s; }),
+					Gauge.ActiveGauge => new(s => { ActiveGaugePressure = s; }),
 					_ => null
 				};
 				// Both pressure fields are written on every pass, so the ion gauge line shows
 				// whichever of IG1 or IG2 comes later in the report. "E2" gives two decimals and a
 				// three-digit exponent, e.g. 0.000000123 becomes "1.23E-007".
 				action!(gauge.Status.HasFlag(GaugeStatus.Operating) ? $"{gauge.Pressure:E2}" : "Not operating");
-				TemperatureError = rep.Error.HasFlag(Errors.GaugesOvertemp);
+				TemperatureError = rep.Error.HasFlag(Errors.OverTemperature);
 				TemperatureErrorMessage = TemperatureError ? "Over temperature" : "Ok";
 				BakeTemperature = rep.BakeTemperature.ToString() + " °C";
 				switch (gauge.Type)
 				{
-					case GaugeType.IonGauge:
+					case GaugeType.Ion:
 						// The detail and error fields follow only the gauge the controller marks
 						// as active. An inactive ion gauge updates only its filament number.
-						if ((rep.Status.HasFlag(States.ActiveControllerIG1) && gauge.Gauge == Gauge.IG1) ||
-							(rep.Status.HasFlag(States.ActiveControllerIG2) && gauge.Gauge == Gauge.IG2))
+						if ((!rep.Status.HasFlag(States.Ig2Selected) && gauge.Gauge == Gauge.Ig1) ||
+							(rep.Status.HasFlag(States.Ig2Selected) && gauge.Gauge == Gauge.Ig2))
 						{
-							IonGaugeInEmission = gauge.Status.HasFlag(GaugeStatus.EmissionOn);
+							IonGaugeInEmission = gauge.Status.HasFlag(GaugeStatus.Operating);
 							IonGaugeInEmissionMessage = IonGaugeInEmission ? "Running" : "Not running";
-							IonGaugeControllingBakeout = gauge.Status.HasFlag(GaugeStatus.BakeEnabled);
+							IonGaugeControllingBakeout = gauge.Status.HasFlag(GaugeStatus.ControllingBakout);
 							IonGaugeControllingBakeoutMessage = IonGaugeControllingBakeout ? "Running" : "Not running";
-							IonGaugeInDegas = gauge.Status.HasFlag(GaugeStatus.Degas);
+							IonGaugeInDegas = gauge.Status.HasFlag(GaugeStatus.Degassing);
 							IonGaugeInDegasMessage = IonGaugeInDegas ? "Running" : "Not running";
 							IonGaugeError = gauge.Error != 0;
 							IonGaugeErrorMessage = IonGaugeError ? "See below" : "None";
 
 							List<string> errors = new();
-							if (gauge.Error.HasFlag(GaugeError.FilamentOpen))
+							if (gauge.Error.HasFlag(GaugeError.OpenCircuit))
 								errors.Add("Filament open circuit");
 							if (gauge.Error.HasFlag(GaugeError.OverEmission))
 								errors.Add("Over emission");
@@ -287,48 +287,48 @@ namespace WPF_Test
 							EmissionError = EmissionErrorMessage.Length > 0;
 							EmissionErrorMessage = EmissionErrorMessage.Length > 0 ? EmissionErrorMessage : "Ok";
 
-							FilamentLeadsError = gauge.Error.HasFlag(GaugeError.FilamentCableTrip);
+							FilamentLeadsError = gauge.Error.HasFlag(GaugeError.FilamentOrLeads);
 							FilamentLeadsErrorMessage = FilamentLeadsError ? "Error" : "Ok";
-							PiraniInterlock = gauge.Error.HasFlag(GaugeError.PiraniInterlock);
+							PiraniInterlock = gauge.Error.HasFlag(GaugeError.InterlockedOrWaitingAutostart);
 							PiraniInterlockMessage = PiraniInterlock ? "Interlocked or awaiting autostart" : "Inactive";
-							ExternalInterlock = gauge.Error.HasFlag(GaugeError.ExtInterlock);
+							ExternalInterlock = gauge.Error.HasFlag(GaugeError.ExternalInterlock);
 							ExternalInterlockMessage = ExternalInterlock ? "Activated" : "Inactive";
 						}
 						// Any ion gauge that is not IG1 updates the IG2 filament number. "2" means
 						// the second filament is hot.
-						if (gauge.Gauge == Gauge.IG1)
-							Ig1FilamentNumber = gauge.Status.HasFlag(GaugeStatus.Hot2ndFilament) ? "2" : "1";
+						if (gauge.Gauge == Gauge.Ig1)
+							Ig1FilamentNumber = gauge.Status.HasFlag(GaugeStatus.Filament2) ? "2" : "1";
 						else
-							Ig2FilamentNumber = gauge.Status.HasFlag(GaugeStatus.Hot2ndFilament) ? "2" : "1";
+							Ig2FilamentNumber = gauge.Status.HasFlag(GaugeStatus.Filament2) ? "2" : "1";
 						break;
-					case GaugeType.PiraniGauge:
-						if (gauge.Gauge == Gauge.PIRANI1)
+					case GaugeType.Pirani:
+						if (gauge.Gauge == Gauge.Pirani1)
 						{
-							PiraniOneError = gauge.Error.HasFlag(GaugeError.PiraniError);
+							PiraniOneError = gauge.Error.HasFlag(GaugeError.OpenCircuit);
 							PiraniOneErrorMessage = PiraniOneError ? "Open circuit" : "Ok";
 						}
-						if (gauge.Gauge == Gauge.PIRANI2)
+						if (gauge.Gauge == Gauge.Pirani2)
 						{
-							PiraniTwoError = gauge.Error.HasFlag(GaugeError.PiraniError);
+							PiraniTwoError = gauge.Error.HasFlag(GaugeError.OpenCircuit);
 							PiraniTwoErrorMessage = PiraniTwoError ? "Open circuit" : "Ok";
 						}
 						break;
-					case GaugeType.NullGauge:
+					case GaugeType.Active:
 						break;
 					default:
 						break;
 				}
-				// Control follows the active gauge only while it reports Usable. IG2 active and
+				// Control follows the active gauge only while it reports Operating. IG2 active and
 				// usable enables only IG2, IG1 active and usable enables only IG1, and anything
 				// else enables both.
-				if (rep.Status.HasFlag(States.ActiveControllerIG2)
-					&& rep.Gauges.Any(x => x.Gauge == Gauge.IG2 && x.Status.HasFlag(GaugeStatus.Usable)))
+				if (rep.Status.HasFlag(States.Ig2Selected)
+					&& rep.Gauges.Any(x => x.Gauge == Gauge.Ig2 && x.Status.HasFlag(GaugeStatus.Operating)))
 				{
 					Ig1CanControl = false;
 					Ig2CanControl = true;
 				}
-				else if (!rep.Status.HasFlag(States.ActiveControllerIG2)
-					&& rep.Gauges.Any(x => x.Gauge == Gauge.IG1 && x.Status.HasFlag(GaugeStatus.Usable)))
+				else if (!rep.Status.HasFlag(States.Ig2Selected)
+					&& rep.Gauges.Any(x => x.Gauge == Gauge.Ig1 && x.Status.HasFlag(GaugeStatus.Operating)))
 				{
 					Ig1CanControl = true;
 					Ig2CanControl = false;
@@ -337,20 +337,20 @@ namespace WPF_Test
 				{
 					Ig1CanControl = Ig2CanControl = true;
 				}
-				// The bakeout counts as running if any gauge reports BakeEnabled, which drives the
+				// The bakeout counts as running if any gauge reports ControllingBakout, which drives the
 				// toggle below.
-				BakeRunning = rep.Gauges.Any(x=>x.Status.HasFlag(GaugeStatus.BakeEnabled));
+				BakeRunning = rep.Gauges.Any(x=>x.Status.HasFlag(GaugeStatus.ControllingBakout));
 				// 0 means IG1 and 1 means IG2, matching the index SetIg is given.
-				SelectedIg = rep.Status.HasFlag(States.ActiveControllerIG2) ? 1 : 0;
-				RelayA = rep.Relays.HasFlag(Relays.RelayA);
-				RelayB = rep.Relays.HasFlag(Relays.RelayB);
-				RelayC = rep.Relays.HasFlag(Relays.RelayC);
-				RelayD = rep.Relays.HasFlag(Relays.RelayD);
+				SelectedIg = rep.Status.HasFlag(States.Ig2Selected) ? 1 : 0;
+				RelayA = rep.Relays.HasFlag(Relays.A);
+				RelayB = rep.Relays.HasFlag(Relays.B);
+				RelayC = rep.Relays.HasFlag(Relays.C);
+				RelayD = rep.Relays.HasFlag(Relays.D);
 				// First requires the report to hold an entry for the selected gauge.
 				if (SelectedIg == 0) 
-					IonGaugeConnected = !rep.Gauges.First(x => x.Gauge == Gauge.IG1).Status.HasFlag(GaugeStatus.NotConnected);
+					IonGaugeConnected = !rep.Gauges.First(x => x.Gauge == Gauge.Ig1).Status.HasFlag(GaugeStatus.IgDisconnected);
 				else
-					IonGaugeConnected = !rep.Gauges.First(x => x.Gauge == Gauge.IG2).Status.HasFlag(GaugeStatus.NotConnected);
+					IonGaugeConnected = !rep.Gauges.First(x => x.Gauge == Gauge.Ig2).Status.HasFlag(GaugeStatus.IgDisconnected);
 			}
 			IonGaugeConnectedMessage = IonGaugeConnected ? "Ok" : "No";
 			// This uses the values left by the last active-gauge pass of the loop. An emission
