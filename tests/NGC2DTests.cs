@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using GaugeControllerStandIn = Stubs.GaugeControllerStandIn;
@@ -93,11 +94,16 @@ namespace Tests
             ngc.SetRelay(Relays.C, true);
             ngc.SetRelay(Relays.A, false);
             Assert.Equal(Relays.C, ngc.GetStatusReport().Relays);
+            ngc.SetRelay(Relays.C, false);
+            ngc.SetRelay(Relays.B, true);
+            ngc.SetRelay(Relays.D, true);
+            Assert.Equal(Relays.B | Relays.D, ngc.GetStatusReport().Relays);
         }
 
         [Fact]
         public void StatusReportReadsEveryGaugeAndHighBits()
         {
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
             device.Ig1.Status = 0x80;
             device.Ig1.Error = 0x80;
             var report = ngc.GetStatusReport();
@@ -144,6 +150,7 @@ namespace Tests
             device.TotalTime = 1520.25;
             device.DegasAborts = 3;
             device.MaxAmbientTemp = 38;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
             var log = ngc.Command.EventLog.Query();
             Assert.Equal("SN1234", log.SerialNumber);
             Assert.Equal(1520.25, log.TotalOperatingTime);

@@ -1,6 +1,7 @@
 using System;
 using System.IO.Ports;
 using System.Text;
+using System.Globalization;
 using System.Diagnostics;
 using System.Threading;
 using System.IO;
@@ -257,9 +258,9 @@ namespace Valberio.Equipment.NGC2D_1
         /// </summary>
         public StatusReport GetStatusReport()
         {
-            // The status reply is five lines: the first carries three extra header chars ahead of
-            // the gauge fields, lines two to four are gauges only, and the last holds the bake
-            // temperature ending in C.
+            // The status reply is five lines: the first carries four header chars, of which the
+            // first three are read, ahead of the gauge fields, lines two to four are gauges only,
+            // and the last holds the bake temperature ending in C.
             string[] masks = {
                                  @"(.{4})G([IMP])([12345])(.{1})(.{1})([\s0-9Ee\+\.\-]+),([TMP]{1})0$",
                                  @"G([IMP])([12345])(.{1})(.{1})([\s0-9Ee\+\.\-]+),([TMP]{1})0$",
@@ -273,7 +274,8 @@ namespace Valberio.Equipment.NGC2D_1
             Write("*S0"); //Request status
             for (int ndx = 0; ndx < 5; ++ndx)
             {
-                var regex = new Regex(masks[ndx]);
+                // Singleline lets . match a status, error or relay byte of 0x0A as well.
+                var regex = new Regex(masks[ndx], RegexOptions.Singleline);
                 var line = _SerialPort.ReadLine();
                 var match = regex.Match(line);
                 if (match.Success)
@@ -289,9 +291,8 @@ namespace Valberio.Equipment.NGC2D_1
                             offset = 1;
 
                             int status = match.Groups[1].Value[0];
-                            // Keeps only bits 0x10 and 0x40 and the 0x80 bit; 0x80 has no States
-                            // member.
-                            returnValue.Status = (States) (byte) (status & 0xD0);
+                            // Keeps only bits 0x10 and 0x40, the two States members.
+                            returnValue.Status = (States) (byte) (status & 0x50);
 
                             int errors = match.Groups[1].Value[1];
                             // 0x0B keeps the three Errors flags 0x01, 0x02 and 0x08.
@@ -325,9 +326,8 @@ namespace Valberio.Equipment.NGC2D_1
                         }
                         else
                         {
-                            // Parses with the current culture; a comma decimal culture would
-                            // misread the dot.
-                            gauge.Pressure = Convert.ToDouble(press);
+                            // The device writes a dot, so it is parsed with the invariant culture.
+                            gauge.Pressure = Convert.ToDouble(press, CultureInfo.InvariantCulture);
                         }
 
                         gauge.Units = (Units) match.Groups[6 + offset].Value[0];

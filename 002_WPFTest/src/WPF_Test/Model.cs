@@ -55,6 +55,7 @@ namespace WPF_Test
             _InitialIgSelection = -1;
             commandQueue = new ConcurrentQueue<Action>();
             bgw = new BackgroundWorker();
+            bgw.DoWork += new DoWorkEventHandler(Fsm);
             // In Stopped, availablePorts and portsTested are still null. Run moves to
             // Disconnected, which creates them, before the loop reads them.
             this.gotoState(FsmState.Stopped);
@@ -70,7 +71,6 @@ namespace WPF_Test
             {
                 this.gotoState(FsmState.Disconnected);
                 bgw.WorkerSupportsCancellation = true;
-                bgw.DoWork += new DoWorkEventHandler(Fsm);
                 bgw.RunWorkerAsync();
             }
         }
@@ -80,7 +80,7 @@ namespace WPF_Test
         /// </summary>
         public void Stop()
         {
-            if (State == FsmState.Connected)
+            if (bgw.IsBusy)
             {
                 bgw.CancelAsync();
             }
@@ -208,7 +208,7 @@ namespace WPF_Test
                             t();
                             System.Threading.Thread.Sleep(100);
                         }
-                        if (stopwatchLoop.Elapsed.TotalSeconds > 1 / sampleInterval.TotalSeconds)
+                        if (stopwatchLoop.Elapsed.TotalSeconds > sampleInterval.TotalSeconds)
                         {
                             try
                             {
@@ -229,6 +229,8 @@ namespace WPF_Test
                         break;
                 }
             } while (!bgw.CancellationPending);
+            ngc.ClosePort();
+            gotoState(FsmState.Stopped);
         }
 
         /// <summary>

@@ -46,16 +46,16 @@ namespace WPF_Test
 						case Model.FsmState.Disconnected:
 							ConnectionStatus = "Disconnected, searching for device...";
 							// On loss of connection, readings are blanked and every indicator is
-							// reset to "-". Error flags are forced true and relay states false, so
-							// nothing shows as healthy until a new report arrives.
+							// reset to "-". Error flags are forced true, relay states and gauge control
+							// false, so nothing shows as healthy or usable until a new report arrives.
 							IonGaugePressure = PiraniOnePressure = PiraniTwoPressure = ActiveGaugePressure = "";
 							IonGaugeInDegasMessage = IonGaugeControllingBakeoutMessage = IonGaugeInEmissionMessage = IonGaugeConnectedMessage =
 							BakeTemperature = IonGaugeErrorMessage = EmissionErrorMessage = FilamentLeadsErrorMessage =
 							PiraniInterlockMessage = ExternalInterlockMessage = TemperatureErrorMessage =
 							PiraniOneErrorMessage = PiraniTwoErrorMessage = "-";
 							IsConnected = IonGaugeInDegas = IonGaugeControllingBakeout = IonGaugeInEmission = IonGaugeConnected =
-							RelayA = RelayB = RelayC = RelayD = false;
-							IonGaugeError = Ig1CanControl = EmissionError = FilamentLeadsError = PiraniInterlock = ExternalInterlock =
+							RelayA = RelayB = RelayC = RelayD = Ig1CanControl = Ig2CanControl = false;
+							IonGaugeError = EmissionError = FilamentLeadsError = PiraniInterlock = ExternalInterlock =
 							TemperatureError = PiraniOneError = PiraniTwoError = true;
 							break;
 						case Model.FsmState.Connected:
@@ -240,16 +240,15 @@ namespace WPF_Test
 			{
 				Action<string>? action = gauge.Gauge switch
 				{
-					Gauge.Ig1 => new(s => { IonGaugePressure = s; }),
-					Gauge.Ig2 => new(s => { IonGaugePressure = s; }),
+					Gauge.Ig1 => new(s => { if (!rep.Status.HasFlag(States.Ig2Selected)) IonGaugePressure = s; }),
+					Gauge.Ig2 => new(s => { if (rep.Status.HasFlag(States.Ig2Selected)) IonGaugePressure = s; }),
 					Gauge.Pirani1 => new(s => { PiraniOnePressure = s; }),
 					Gauge.Pirani2 => new(s => { PiraniTwoPressure = s; }),
 					Gauge.ActiveGauge => new(s => { ActiveGaugePressure = s; }),
 					_ => null
 				};
-				// Both pressure fields are written on every pass, so the ion gauge line shows
-				// whichever of IG1 or IG2 comes later in the report. "E2" gives two decimals and a
-				// three-digit exponent, e.g. 0.000000123 becomes "1.23E-007".
+				// The ion gauge line shows only the ion gauge the controller marks as active. "E2"
+				// gives two decimals and a three-digit exponent, e.g. 0.000000123 becomes "1.23E-007".
 				action!(gauge.Status.HasFlag(GaugeStatus.Operating) ? $"{gauge.Pressure:E2}" : "Not operating");
 				TemperatureError = rep.Error.HasFlag(Errors.OverTemperature);
 				TemperatureErrorMessage = TemperatureError ? "Over temperature" : "Ok";

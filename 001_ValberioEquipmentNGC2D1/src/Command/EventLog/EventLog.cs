@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Text.RegularExpressions;
 using System.IO;
 
@@ -28,15 +29,15 @@ namespace Valberio.Equipment.NGC2D_1.Command.EventLog
 
             log.SerialNumber = GetMatch(result[1], "=n(.+)").Groups[1].Value;
             // The unescaped dot matches any char, so the number keeps exactly two digits after its
-            // separator; parsing uses the current culture.
-            log.TotalOperatingTime = Convert.ToDouble(GetMatch(result[2], "=T(\\d+.\\d{2})").Groups[1].Value);
-            log.TotalOperatingTimeSlowFan = Convert.ToDouble(GetMatch(result[3], "=S(\\d+.\\d{2})").Groups[1].Value);
-            log.TotalOperatingTimeFailedFan = Convert.ToDouble(GetMatch(result[4], "=F(\\d+.\\d{2})").Groups[1].Value);
-            log.TotalFanTime1 = Convert.ToDouble(GetMatch(result[5], "=1(\\d+.\\d{2})").Groups[1].Value);
-            log.TotalFanTime2 = Convert.ToDouble(GetMatch(result[6], "=2(\\d+.\\d{2})").Groups[1].Value);
-            log.TotalEmissionTime = Convert.ToDouble(GetMatch(result[7], "=E(\\d+.\\d{2})").Groups[1].Value);
-            log.TotalDegasTime = Convert.ToDouble(GetMatch(result[8], "=D(\\d+.\\d{2})").Groups[1].Value);
-            log.TotalBakeTime = Convert.ToDouble(GetMatch(result[9], "=B(\\d+.\\d{2})").Groups[1].Value);
+            // separator; the device writes a dot, so it is parsed with the invariant culture.
+            log.TotalOperatingTime = Convert.ToDouble(GetMatch(result[2], "=T(\\d+.\\d{2})").Groups[1].Value, CultureInfo.InvariantCulture);
+            log.TotalOperatingTimeSlowFan = Convert.ToDouble(GetMatch(result[3], "=S(\\d+.\\d{2})").Groups[1].Value, CultureInfo.InvariantCulture);
+            log.TotalOperatingTimeFailedFan = Convert.ToDouble(GetMatch(result[4], "=F(\\d+.\\d{2})").Groups[1].Value, CultureInfo.InvariantCulture);
+            log.TotalFanTime1 = Convert.ToDouble(GetMatch(result[5], "=1(\\d+.\\d{2})").Groups[1].Value, CultureInfo.InvariantCulture);
+            log.TotalFanTime2 = Convert.ToDouble(GetMatch(result[6], "=2(\\d+.\\d{2})").Groups[1].Value, CultureInfo.InvariantCulture);
+            log.TotalEmissionTime = Convert.ToDouble(GetMatch(result[7], "=E(\\d+.\\d{2})").Groups[1].Value, CultureInfo.InvariantCulture);
+            log.TotalDegasTime = Convert.ToDouble(GetMatch(result[8], "=D(\\d+.\\d{2})").Groups[1].Value, CultureInfo.InvariantCulture);
+            log.TotalBakeTime = Convert.ToDouble(GetMatch(result[9], "=B(\\d+.\\d{2})").Groups[1].Value, CultureInfo.InvariantCulture);
             log.NumDegasOverPressureAborts = Convert.ToInt32(GetMatch(result[10], "=O(\\d+)").Groups[1].Value);
             log.MaxAmbientTemp = Convert.ToInt32(GetMatch(result[11], "=M(\\d+)").Groups[1].Value);
             log.NumberOfOver40Events = Convert.ToInt32(GetMatch(result[12], "=W(\\d+)").Groups[1].Value);
