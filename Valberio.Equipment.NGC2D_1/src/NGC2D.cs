@@ -29,9 +29,9 @@ namespace Valberio.Equipment.NGC2D_1
         {
             Command = new CommandClass(Send, Receive);
             _SerialPort = sp;
-            // Latin-1 (code page 28591) maps each byte to the char of the same value, so status
-            // bytes above 0x7F survive as chars for the bit masking in GetStatusReport.
-            _SerialPort.Encoding = Encoding.GetEncoding(28591);
+            // Latin-1 maps each byte to the char of the same value, so status bytes above 0x7F
+            // survive as chars for the bit masking in GetStatusReport.
+            _SerialPort.Encoding = Encoding.Latin1;
             // Replies are read line by line with ReadLine, which splits on CRLF; the same string
             // is appended by WriteLine in Write.
             _SerialPort.NewLine = "\r\n";
@@ -292,11 +292,11 @@ namespace Valberio.Equipment.NGC2D_1
 
                             int status = match.Groups[1].Value[0];
                             // Keeps only bits 0x10 and 0x40, the two States members.
-                            returnValue.Status = (States) (byte) (status & 0x50);
+                            returnValue.Status = (States) (status & 0x50);
 
                             int errors = match.Groups[1].Value[1];
                             // 0x0B keeps the three Errors flags 0x01, 0x02 and 0x08.
-                            returnValue.Error = (Errors) (byte) (errors & 0x0B);
+                            returnValue.Error = (Errors) (errors & 0x0B);
 
                             int relays = match.Groups[1].Value[2];
                             returnValue.Relays = (Relays) (relays & 0x0F);
@@ -306,9 +306,8 @@ namespace Valberio.Equipment.NGC2D_1
                         // The enum values are the ASCII letters themselves, so the char casts
                         // straight across; e.g. 'I' gives Ion.
                         gauge.Type = (GaugeType) match.Groups[1 + offset].Value[0];
-                        // Convert.ToInt32 on a char yields its code, so '1' is 49, which matches
-                        // Ig1 = '1'; '5' gives Ig2.
-                        gauge.Gauge = (Gauge) Convert.ToInt32(match.Groups[2 + offset].Value[0]);
+                        // Likewise the gauge digit: '1' gives Ig1 and '5' gives Ig2.
+                        gauge.Gauge = (Gauge) match.Groups[2 + offset].Value[0];
 
                         int gaugeStatus = match.Groups[3 + offset].Value[0];
                         gauge.Status = (GaugeStatus) (gaugeStatus & 0xFF);

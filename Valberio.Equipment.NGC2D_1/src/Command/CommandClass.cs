@@ -75,8 +75,6 @@ namespace Valberio.Equipment.NGC2D_1.Command
 
         public QueryTypeBase(CommandType sendMethod, QueryType recieveMethod):base(sendMethod)
         {
-            // Already set by the base constructor; this line assigns the same value again.
-            _sendMethod = sendMethod;
             _recieveMethod = recieveMethod;
         }
 
