@@ -1,6 +1,6 @@
 // Stand-in for the gauge controller, a serial device that is not here. It opens a pseudo-terminal,
-// gives the slave's path as the port name and answers the driver's protocol (shared/PLAN.md) on
-// the master side from its own state.
+// gives the slave's path as the port name and answers the driver's protocol on the master side
+// from its own state.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
